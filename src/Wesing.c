@@ -16,7 +16,10 @@ int GetTime(const char *s, int potectTime)
 {
     int t = potectTime;
     for (const char *p = strstr(s, "\"time\""); p; p = strstr(p + 1, "\"time\""))
-        if (GetNumber(p) > t) t = (int)GetNumber(p);
+    {
+        long n = GetNumber(p);
+        if (n > t) t = (int)n;
+    }
     return t;
 }
 

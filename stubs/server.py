@@ -29,8 +29,8 @@ class Handler(BaseHTTPRequestHandler):
             address = "http://%s/media/%s.%s?v=1&fromtag=0" % (url.netloc, song["shareid"], ext)
             block = json.dumps({"ctime": song["time"], "f_lat": "0", key: address}, separators=(",", ":"))
             body = '<html><h2 class="play_name">%s</h2><script>window.__DATA__ = %s;</script></html>' % (song["title"], block)
-        elif url.path.startswith("/media/") and url.path[7:].rsplit(".", 1)[0] in songs:
-            body = songs[url.path[7:].rsplit(".", 1)[0]]["media"]
+        elif url.path.startswith("/media/") and (shareid := url.path[7:].rsplit(".", 1)[0]) in songs:
+            body = songs[shareid]["media"]
         else:
             return self.send_error(404)
         data = body.encode("utf-8")
