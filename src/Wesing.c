@@ -43,20 +43,22 @@ const char *GetUrl(const char *s, int t0)
     return url;
 }
 
-/* Saves what url returns into path; backslashes in path separate folders. */
+/* Saves what url returns into path, and leaves no file when that fails; backslashes in path separate folders. */
 void Down(const char *path, const char *url)
 {
     char *name = strdup(path);
     for (char *c = name; *c; c++)
         if (*c == '\\') *c = '/';
     FILE *f = fopen(name, "wb");
-    free(name);
-    if (!f) return;
+    if (!f) { free(name); return; }
     CURL *curl = curl_easy_init();
     curl_easy_setopt(curl, CURLOPT_URL, url);
     curl_easy_setopt(curl, CURLOPT_WRITEDATA, f);
     curl_easy_setopt(curl, CURLOPT_FOLLOWLOCATION, 1L);
-    curl_easy_perform(curl);
+    curl_easy_setopt(curl, CURLOPT_FAILONERROR, 1L);
+    CURLcode result = curl_easy_perform(curl);
     curl_easy_cleanup(curl);
     fclose(f);
+    if (result != CURLE_OK) remove(name);
+    free(name);
 }

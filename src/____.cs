@@ -286,7 +286,7 @@ namespace 全民k歌全自动监控工具精简版
                 // throws here.
                 ctime=int.Parse(GetMiddleText(all,"ctime\":",",\"f_lat\":"));
                string songname=ToFileName(GetMiddleText(all,@"<h2 class=""play_name"">","</h2>"));
-                string ss;
+                string ss,file;
                 if(all.Contains(".mp4"))
                 {
                     ss=GetMiddleText(all,"playurl_video\":\"","&fromtag");
@@ -296,37 +296,36 @@ namespace 全民k歌全自动监控工具精简版
                     ss=GetMiddleText(all,"playurl\":\"","&fromtag");
                 }
                 string ran=r.Next().ToString();
-                // If the file already exists, a random number is appended to the stored name to
-                // avoid overwriting. The change persists, so later downloads and console output
-                // use the longer name.
+                // If the file already exists, a random number is appended to the singer's name in
+                // this file's name, to avoid overwriting. The stored name stays as it is.
+                string singername=name;
                 if(File.Exists(string.Format(@"{0}\{1}-{2}.m4a",Directory.GetCurrentDirectory(),ToFileName(name),songname)))
                 {
-                    name+=ran;
+                    singername+=ran;
                 }
-                Down(string.Format(@"{0}\{1}-{2}.m4a",Directory.GetCurrentDirectory(),ToFileName(this.name),songname)
+                Down(file=string.Format(@"{0}\{1}-{2}.m4a",Directory.GetCurrentDirectory(),ToFileName(singername),songname)
                     ,ss);
                 // Fallback if the file was not created: first a random prefix, then also a random
                 // song name. This covers a song name that cannot form a valid path.
-                if(!File.Exists(string.Format(@"{0}\{1}-{2}.m4a",Directory.GetCurrentDirectory(),ToFileName(this.name),songname)))
+                if(!File.Exists(string.Format(@"{0}\{1}-{2}.m4a",Directory.GetCurrentDirectory(),ToFileName(singername),songname)))
                 {
-                    Down(string.Format(@"{0}\{1}-{2}.m4a",Directory.GetCurrentDirectory(),ran,songname)
+                    Down(file=string.Format(@"{0}\{1}-{2}.m4a",Directory.GetCurrentDirectory(),ran,songname)
                     ,ss);
                     if(!File.Exists(string.Format(@"{0}\{1}-{2}.m4a",Directory.GetCurrentDirectory(),ran,songname)))
                     {
-                        Down(string.Format(@"{0}\{1}-{2}.m4a",Directory.GetCurrentDirectory(),ran,r.Next().ToString())
+                        Down(file=string.Format(@"{0}\{1}-{2}.m4a",Directory.GetCurrentDirectory(),ran,r.Next().ToString())
                     ,ss);
                     }
                 }
 
-                // This only tests the address text. Success is printed from it, not from whether a
-                // file appeared.
-                if(!ss.Contains("http"))
+                // Success needs both an address and the file that the last download wrote.
+                if(!ss.Contains("http")||!File.Exists(file))
                 {
                     Console.WriteLine("下载失败,下载地址有误:{0}",ss);
                 }
                 else
                 {
-                    Console.WriteLine("下载成功:{0},最大时间戳为{1}",songname,tMax);
+                    Console.WriteLine("下载成功:{0},最大时间戳为{1}",songname,ctime);
                 }
                 return ctime;
             }

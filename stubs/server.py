@@ -1,7 +1,8 @@
 # Replacement of the karaoke service, for runs and tests on a machine that can't reach it.
 # An HTTP proxy on 127.0.0.1: python3 server.py PORT DATA.json, then http_proxy=http://127.0.0.1:PORT.
 # DATA.json, read afresh at each request: {"uid": {"nickname": ..., "ugclist": [{"shareid", "title",
-# "time", "video", "media"}]}}; a recording added to it is thereby published.
+# "time", "video", "media"}]}}; a recording added to it is thereby published, and one whose media is null
+# can't be downloaded.
 import json
 import sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -29,7 +30,7 @@ class Handler(BaseHTTPRequestHandler):
             address = "http://%s/media/%s.%s?v=1&fromtag=0" % (url.netloc, song["shareid"], ext)
             block = json.dumps({"ctime": song["time"], "f_lat": "0", key: address}, separators=(",", ":"))
             body = '<html><h2 class="play_name">%s</h2><script>window.__DATA__ = %s;</script></html>' % (song["title"], block)
-        elif url.path.startswith("/media/") and (shareid := url.path[7:].rsplit(".", 1)[0]) in songs:
+        elif url.path.startswith("/media/") and songs.get(shareid := url.path[7:].rsplit(".", 1)[0], {}).get("media") is not None:
             body = songs[shareid]["media"]
         else:
             return self.send_error(404)

@@ -111,14 +111,21 @@ public class MonitoringTests
         using (var service = new Service("{'u1': {'nickname': '小雨', 'ugclist': [" + Song + "]}}"))
         {
             Singer singer = Start(service);
+            var output = new StringWriter();
+            Console.SetOut(output);
             Assert.False(singer.Monit());
             service.Publish("{'u1': {'nickname': '小雨', 'ugclist': [" + New + ", " + Song + "]}}");
             Assert.True(singer.Monit());
+            Assert.Contains("下载成功:第一,最大时间戳为1790000001", output.ToString());
             Assert.Equal("audio", File.ReadAllText(Path.Combine(service.Folder, "小雨-第一.m4a")));
             Assert.False(File.Exists(Path.Combine(service.Folder, "小雨-夜_曲.m4a")));
             Assert.True(singer.Monit());
             Assert.Equal("video", File.ReadAllText(Path.Combine(service.Folder, "小雨-夜_曲.m4a")));
             Assert.False(singer.Monit());
+            service.Publish("{'u1': {'nickname': '小雨', 'ugclist': [{'shareid': 's4', 'title': 'x', 'time': 1790000003, 'video': false, 'media': null}, " + New + "]}}");
+            Assert.True(singer.Monit());
+            Assert.Contains("下载失败", output.ToString());
+            Assert.Equal(2, Directory.GetFiles(service.Folder, "*.m4a").Length);
         }
     }
 
@@ -132,6 +139,7 @@ public class MonitoringTests
             service.Publish("{'u1': {'nickname': '小雨', 'ugclist': [" + Song + "]}}");
             Assert.True(singer.Monit());
             Assert.Equal("mine", File.ReadAllText(Path.Combine(service.Folder, "小雨-晴天.m4a")));
+            Assert.Equal("小雨", singer.Name);
             Assert.Equal(2, Directory.GetFiles(service.Folder, "*.m4a").Length);
         }
     }
