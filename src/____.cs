@@ -307,11 +307,11 @@ namespace 全民k歌全自动监控工具精简版
                     ,ss);
                 // Fallback if the file was not created: first a random prefix, then also a random
                 // song name. This covers a song name that cannot form a valid path.
-                if(!File.Exists(string.Format(@"{0}\{1}-{2}.m4a",Directory.GetCurrentDirectory(),ToFileName(singername),songname)))
+                if(!File.Exists(file))
                 {
                     Down(file=string.Format(@"{0}\{1}-{2}.m4a",Directory.GetCurrentDirectory(),ran,songname)
                     ,ss);
-                    if(!File.Exists(string.Format(@"{0}\{1}-{2}.m4a",Directory.GetCurrentDirectory(),ran,songname)))
+                    if(!File.Exists(file))
                     {
                         Down(file=string.Format(@"{0}\{1}-{2}.m4a",Directory.GetCurrentDirectory(),ran,r.Next().ToString())
                     ,ss);
