@@ -11,10 +11,10 @@ static long GetNumber(const char *p)
     return p ? strtol(p + 1, NULL, 10) : -1;
 }
 
-/* The largest "time" in s, or potectTime when none is larger. */
-int GetTime(const char *s, int potectTime)
+/* The largest "time" in s, or protectTime when none is larger. */
+int GetTime(const char *s, int protectTime)
 {
-    int t = potectTime;
+    int t = protectTime;
     for (const char *p = strstr(s, "\"time\""); p; p = strstr(p + 1, "\"time\""))
     {
         long n = GetNumber(p);

@@ -252,7 +252,7 @@ namespace 全民k歌全自动监控工具精简版
         private static extern IntPtr GetUrl(string s,int t0);
         // 获取歌曲的时间戳
         [DllImport("Wesing.dll")]
-        private static extern int GetTime(string s,int potectTime);
+        private static extern int GetTime(string s,int protectTime);
         
         // 下载资源
         [DllImport("Wesing.dll")]
